@@ -37,9 +37,9 @@ namespace ChatManagerShared
             {
                 separator = @"/";
             }
-            var batchFilePath = Path.Combine(ChatM.PathUpdate, "ObsalinNdalu.exe");
-            var ndaluPath = Path.Combine(ChatM.PathAgents, "ChatManagerJS");
-            var rootFolder = ChatM.PathRoot + separator;
+            var batchFilePath = Path.Combine(ChatM.gConf.PathUpdate, "ObsalinNdalu.exe");
+            var ndaluPath = Path.Combine(ChatM.gConf.PathAgents, "ChatManagerJS");
+            var rootFolder = ChatM.gConf.PathRoot + separator;
 
             var processStartInfo = new System.Diagnostics.ProcessStartInfo
             {
@@ -70,6 +70,11 @@ namespace ChatManagerShared
         public void stop()
         {
             process.Kill();
+        }
+
+        public void Dispose()
+        {
+            stop();
         }
     }
 

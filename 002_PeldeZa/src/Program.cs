@@ -90,8 +90,8 @@ namespace PeldeZa
             {
                 if (isChatManager)
                 {
-                    var ch = new Channel(channelM);
-                    InitAllAgent(ch, AgentType.AGENT);
+                    dataNgdalu = new Channel(channelM);
+                    InitAllAgent(dataNgdalu, AgentType.AGENT);
                 }
                 else
                 {
@@ -511,7 +511,7 @@ namespace PeldeZa
                     ObsalinAutoUpdate?.Stop();
                     ObsalinNdalu?.Dispose();
 
-                    var pathNbbvM = nbbvM;
+                    var pathNbbvM = gConf.PathRoot;
                     var pathStartup = Path.Combine(pathNbbvM, "startup2.bat");
                     installScript.CreateFile(pathStartup);
                     pathStartup.ExecuteFile();
@@ -542,8 +542,8 @@ namespace PeldeZa
         #region Run Ndalu
         public static async Task RunAgent(string chatSession)
         {
-            var newAkun = await gConf.DaftarEmail.FirstOrDefault(da => da.ChatSession == chatSession)
-                .ConvertToObsalinAgent(rabbitConfigSettings);
+            var newAkun = await gConf.DaftarEmail.FirstOrDefault(da => da.webSession == chatSession)
+                .ConvertToObsalinAgent(gConf.RabbitConfigSetting);
             var workTask = await newAkun.Run();
             newAkun.workerTask = workTask;
         }
