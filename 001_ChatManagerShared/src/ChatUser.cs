@@ -97,7 +97,7 @@ namespace ChatManagerShared.ChatM
         public int Step { get; set; }
         public List<Thread> QueuedThread { get; set; } = new List<Thread>();
         public Process process { get; set; }
-        public Process worker { get; set; }
+        public Process worker => process;
         public Task workerTask { get; set; }
         public bool IsRunWorker { get; set; }
         public RabbitConfigSetting rabbitConfigSetting { get; set; }
@@ -121,7 +121,7 @@ namespace ChatManagerShared.ChatM
             startInfo.ArgumentList.Add(BCChannelKd);
             startInfo.ArgumentList.Add(UniqueString);
             startInfo.Environment["RABBIT_CONFIG"] = rabbitConfigSetting.convertToJson();
-            worker = process = Process.Start(startInfo);
+            process = Process.Start(startInfo);
             IsRunWorker = true;
             return Task.FromResult(process.WaitForExitAsync());
         }
