@@ -1,6 +1,6 @@
 // Stand-in for the Fleck WebSocket server library, which NuGet doesn't serve here: a real
 // WebSocket server on HttpListener, with the members that the service and the hub stand-in call.
-// It serves the loopback address only, whatever host the location names.
+// It serves every address when the location names 0.0.0.0, else the loopback address only.
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -23,9 +23,14 @@ namespace Fleck
 
         public WebSocketServer(string location)
         {
-            var port = new Uri(location).Port;
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Prefixes.Add($"http://localhost:{port}/");
+            var uri = new Uri(location);
+            if (uri.Host == "0.0.0.0")
+            {
+                listener.Prefixes.Add($"http://+:{uri.Port}/");
+                return;
+            }
+            listener.Prefixes.Add($"http://127.0.0.1:{uri.Port}/");
+            listener.Prefixes.Add($"http://localhost:{uri.Port}/");
         }
 
         public void Start(Action<IWebSocketConnection> config)
