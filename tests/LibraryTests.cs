@@ -57,6 +57,7 @@ namespace Tests
         {
             var ids = Enumerable.Range(0, 5000).Select(_ => IdGenerator2.NextId()).ToList();
             Assert.True(ids.Zip(ids.Skip(1)).All(pair => pair.First < pair.Second));
+            Assert.Equal(5000, Enumerable.Range(0, 5000).AsParallel().Select(_ => IdGenerator2.NextId()).Distinct().Count());
         }
 
         [Fact]

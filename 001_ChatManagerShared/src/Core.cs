@@ -13,21 +13,24 @@ using ILogger = Serilog.ILogger;
 namespace ChatManagerShared
 {
     /// <summary>
-    /// Each NextId call installs a new generator before drawing an id, always with worker id 1.
-    /// Concurrent callers can replace the generator between the set and the draw.
+    /// Installs one generator, with worker id 1, that every NextId call draws from.
     /// </summary>
     public static class IdGenerator2
     {
-        public static long NextId()
+        static IdGenerator2()
         {
             YitIdHelper.SetIdGenerator(new IdGeneratorOptions(1));
+        }
+
+        public static long NextId()
+        {
             return YitIdHelper.NextId();
         }
     }
     //update
     public class RunNdalu
     {
-        private System.Diagnostics.Process process = new System.Diagnostics.Process();
+        private System.Diagnostics.Process process;
         public async void PerformUpdate()
         {
             // Ending the root path with the platform separator lets the updater append names
@@ -65,11 +68,11 @@ namespace ChatManagerShared
         }
 
         /// <summary>
-        /// Before PerformUpdate starts a process, this kills a Process that was never started.
+        /// Kills the updater that PerformUpdate started; before that there is nothing to stop.
         /// </summary>
         public void stop()
         {
-            process.Kill();
+            process?.Kill();
         }
 
         public void Dispose()
