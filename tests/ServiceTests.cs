@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using ChatManagerShared.ChatM;
@@ -42,6 +44,10 @@ namespace Tests
             var relayed = JObject.Parse(TestHub.Next());
             Assert.Equal("REPLY", (string)relayed["cmd"]);
             Assert.Equal("{\"text\":\"hi\"}", JsonConvert.DeserializeObject<string>((string)relayed["data"]));
+            var others = NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses)
+                .Select(a => a.Address).Where(a => a.AddressFamily == AddressFamily.InterNetwork && IPAddress.IsLoopback(a) == false);
+            foreach (var address in others)
+                await Assert.ThrowsAsync<WebSocketException>(() => new ClientWebSocket().ConnectAsync(new Uri($"ws://{address}:18282"), CancellationToken.None));
 
             Program.AgentOnMessage(null, new { cmd = ObsalinHub.cmd6, data = "{\"text\":\"raw\"}" }.convertToJson());
             Assert.Equal("{\"text\":\"raw\"}", (string)JObject.Parse(TestHub.Next())["data"]);
@@ -95,11 +101,24 @@ namespace Tests
 
             TestHub.Send(new { isChatManager = 1, tenantId = 401, text = "hello agent" });
             TestHub.Until(() => File.Exists(TestHub.Agent + ".lines") && File.ReadAllText(TestHub.Agent + ".lines").Contains("hello agent"));
+            var queued = new Thread(() =>
+            {
+                try
+                {
+                    Thread.Sleep(Timeout.Infinite);
+                }
+                catch (ThreadInterruptedException)
+                {
+                }
+            });
+            queued.Start();
+            akun.QueuedThread.Add(queued);
 
             TestHub.Send(new { isChatManager = 1, tenantId = 401, cmd = "RECEIVE_CHAT", data = new { channel = new { tenantId = 401 } } });
             TestHub.Until(() => akun.process.HasExited);
             Assert.False(akun.IsBusy || Tenant(401).IsActive);
             Assert.Null(akun.webSession);
+            Assert.True(queued.Join(10000));
         }
 
         [Fact]
@@ -165,6 +184,10 @@ namespace Tests
             var published = JObject.Parse(Get(gConf.RabbitConfigSetting.QueueName));
             Assert.Equal(ObsalinHub.cmd6, (string)published["cmd"]);
             Assert.Equal("Promo today", (string)JObject.Parse((string)published["data"])["message"]);
+
+            TestHub.Send(new { isChatManager = 1, tenantId = 802, cmd = "BROADCAST_CHAT", channel = new { tenantId = 802 }, message = "None", nextStaging = new object[0] });
+            Assert.True(Tenant(802).IsActive);
+            Assert.Empty(Tenant(802).DaftarChannel);
         }
 
         [Fact]

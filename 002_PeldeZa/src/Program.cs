@@ -50,7 +50,7 @@ namespace PeldeZa
         #region Socket Server
         public static async Task StartWebSocketServer(int port)
         {
-            var server = new WebSocketServer($"ws://0.0.0.0:{port}");
+            var server = new WebSocketServer($"ws://127.0.0.1:{port}");
             server.Start(socket =>
             {
                 socket.OnOpen = () =>
@@ -155,7 +155,7 @@ namespace PeldeZa
                         akun.BalasanKe = 0;
                         if (akun.QueuedThread.Count > 0)
                         {
-                            akun.QueuedThread.ForEach(thr => thr.Abort());
+                            akun.QueuedThread.ForEach(thr => thr.Interrupt());
                             akun.QueuedThread = new();
                         }
                         if (akun.worker != null)
@@ -225,7 +225,8 @@ namespace PeldeZa
                     var outgoingStaging = createChannel.CreateOutgoingChat(Channel.Chat.eStatus.OutgoingStaging, staging.id);
                     dataNgdalu.DaftarChannel.Add(createChannel);
                 });
-                await createChannel.Broadcast(ReceiveChat.message);
+                if (createChannel != null)
+                    await createChannel.Broadcast(ReceiveChat.message);
                 dataNgdalu.IsActive = true;
             }
 
@@ -441,7 +442,7 @@ namespace PeldeZa
                 await Task.Delay(TimeSpan.FromSeconds(gConf.RabbitMQHostConnectionCheckIntervalSecond));
                 try
                 {
-                    gConf.DaftarChannel?.ForEach(async channel => await channel.CheckExpired());
+                    await (gConf.DaftarChannel?.ToList() ?? new()).ForEachAsync(channel => channel.CheckExpired());
                 }
                 catch (Exception ex)
                 {
