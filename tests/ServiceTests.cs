@@ -33,7 +33,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task AgentReplyIsRelayedToTheHub_Cmd6Raw()
+        public async Task AgentReplyIsRelayedToTheHub_SendMessageRaw()
         {
             await Program.StartWebSocketServer(18282);
             using var agent = new ClientWebSocket();
@@ -49,24 +49,24 @@ namespace Tests
             foreach (var address in others)
                 await Assert.ThrowsAsync<WebSocketException>(() => new ClientWebSocket().ConnectAsync(new Uri($"ws://{address}:18282"), CancellationToken.None));
 
-            Program.AgentOnMessage(null, new { cmd = ObsalinHub.cmd6, data = "{\"text\":\"raw\"}" }.convertToJson());
+            Program.AgentOnMessage(null, new { cmd = ObsalinHub.SendMessage, data = "{\"text\":\"raw\"}" }.convertToJson());
             Assert.Equal("{\"text\":\"raw\"}", (string)JObject.Parse(TestHub.Next())["data"]);
         }
 
         [Fact]
         public void AgentDataFromAnAgentOrTheHubIsKept()
         {
-            Program.AgentOnMessage(null, new { cmd = ObsalinHub.cmd, data = "{\"data\":[{\"id\":1,\"name\":\"ana\"}]}" }.convertToJson());
+            Program.AgentOnMessage(null, new { cmd = ObsalinHub.Agents, data = "{\"data\":[{\"id\":1,\"name\":\"ana\"}]}" }.convertToJson());
             Assert.Equal("ana", gConf.socketAgents.name);
 
-            TestHub.Send(new { isChatManager = 1, tenantId = 201, cmd = ObsalinHub.cmd9, data = new { data = new[] { new { id = 2, name = "bo" } } } });
+            TestHub.Send(new { isChatManager = 1, tenantId = 201, cmd = ObsalinHub.AgentsOnline, data = new { data = new[] { new { id = 2, name = "bo" } } } });
             Assert.Equal("bo", gConf.socketAgents.name);
         }
 
         [Fact]
         public void ChannelSettingsMergeIntoChannelM_ElseAreRelayed()
         {
-            var settings = new { cmd = ObsalinHub.cmd8, data = "{\"data\":{\"orgId\":5,\"Merchant\":\" \",\"isChatManager\":1}}" }.convertToJson();
+            var settings = new { cmd = ObsalinHub.AgentsChannel, data = "{\"data\":{\"orgId\":5,\"Merchant\":\" \",\"isChatManager\":1}}" }.convertToJson();
             var kept = gConf.channelM;
             gConf.channelM = new ChannelM { Merchant = "old", internalName = "kept" };
             Program.AgentOnMessage(null, settings);
@@ -78,7 +78,7 @@ namespace Tests
             gConf.channelM = null;
             Program.AgentOnMessage(null, settings);
             gConf.channelM = kept;
-            Assert.Equal(ObsalinHub.cmd8, (string)JObject.Parse(TestHub.Next())["cmd"]);
+            Assert.Equal(ObsalinHub.AgentsChannel, (string)JObject.Parse(TestHub.Next())["cmd"]);
         }
 
         [Fact]
@@ -87,7 +87,7 @@ namespace Tests
             TestHub.Send(new { tenantId = 301, cmd = "CHANNEL", data = new { name = "shop" } });
             Assert.Single(Tenant(301).DaftarEmail);
             var answer = JObject.Parse(TestHub.Next());
-            Assert.Equal(ObsalinHub.cmd, (string)answer["cmd"]);
+            Assert.Equal(ObsalinHub.Agents, (string)answer["cmd"]);
             Assert.Equal("{\"name\":\"shop\"}", JsonConvert.DeserializeObject<string>((string)answer["data"]));
         }
 
@@ -182,7 +182,7 @@ namespace Tests
             Assert.Equal((Channel.Chat.eStatus.OutgoingStaging, 102L), (chats[2].status, chats[2].stagingId.Value));
 
             var published = JObject.Parse(Get(gConf.RabbitConfigSetting.QueueName));
-            Assert.Equal(ObsalinHub.cmd6, (string)published["cmd"]);
+            Assert.Equal(ObsalinHub.SendMessage, (string)published["cmd"]);
             Assert.Equal("Promo today", (string)JObject.Parse((string)published["data"])["message"]);
 
             TestHub.Send(new { isChatManager = 1, tenantId = 802, cmd = "BROADCAST_CHAT", channel = new { tenantId = 802 }, message = "None", nextStaging = new object[0] });

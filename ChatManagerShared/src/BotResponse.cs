@@ -255,10 +255,10 @@ namespace ChatManagerShared
                 dynamic dt2 = Newtonsoft.Json.JsonConvert.DeserializeObject<object>((string)dt.choices.ToString());
 
                 step = 3;
-                dynamic singeChoices = Newtonsoft.Json.Linq.JArray.FromObject(dt2).ToObject<List<object>>();
+                dynamic choices = Newtonsoft.Json.Linq.JArray.FromObject(dt2).ToObject<List<object>>();
 
                 step = 4;
-                foreach (var sc in singeChoices)
+                foreach (var sc in choices)
                 {
                     step = 5;
                     var tempSingleChoice = new BotResponseSingleChoices(sc.title.ToString(), sc.value.ToString());

@@ -100,7 +100,7 @@ namespace ChatManagerShared.ChatM
         public Task Broadcast(string message)
         {
             var data = new { receiver, message }.convertToJson();
-            ObsalinImbasPublish.RabbitConfig.Publish(gConf.RabbitConfigSetting, new { tenantId, cmd = ObsalinHub.cmd6, data }.convertToJson());
+            ObsalinImbasPublish.RabbitConfig.Publish(gConf.RabbitConfigSetting, new { tenantId, cmd = ObsalinHub.SendMessage, data }.convertToJson());
             return Task.CompletedTask;
         }
     }

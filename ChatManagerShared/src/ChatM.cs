@@ -133,11 +133,11 @@ namespace ChatManagerShared.ChatM.ObsalinSignalR
     /// </summary>
     public static class ObsalinHub
     {
-        public const string cmd = "AGENTS";
-        public const string cmd6 = "SEND_MESSAGE";
-        public const string cmd8 = "AGENTS_CHANNEL";
-        public const string cmd9 = "AGENTS_ONLINE";
-        public const string cmd10 = "AGENTS_OFFLINE";
+        public const string Agents = "AGENTS";
+        public const string SendMessage = "SEND_MESSAGE";
+        public const string AgentsChannel = "AGENTS_CHANNEL";
+        public const string AgentsOnline = "AGENTS_ONLINE";
+        public const string AgentsOffline = "AGENTS_OFFLINE";
     }
 
     public class HubM

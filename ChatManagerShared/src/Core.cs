@@ -40,22 +40,22 @@ namespace ChatManagerShared
             {
                 separator = @"/";
             }
-            var batchFilePath = Path.Combine(ChatM.gConf.PathUpdate, "ObsalinNdalu.exe");
-            var ndaluPath = Path.Combine(ChatM.gConf.PathAgents, "ChatManagerJS");
+            var updaterPath = Path.Combine(ChatM.gConf.PathUpdate, "ObsalinNdalu.exe");
+            var agentPath = Path.Combine(ChatM.gConf.PathAgents, "ChatManagerJS");
             var rootFolder = ChatM.gConf.PathRoot + separator;
 
             var processStartInfo = new System.Diagnostics.ProcessStartInfo
             {
-                FileName = batchFilePath,
+                FileName = updaterPath,
                 UseShellExecute = true,
                 RedirectStandardOutput = false,
                 CreateNoWindow = true,
             };
             // The executable path is passed again as the first argument, ahead of the root and
             // agent folders.
-            processStartInfo.ArgumentList.Add(batchFilePath);
+            processStartInfo.ArgumentList.Add(updaterPath);
             processStartInfo.ArgumentList.Add(rootFolder);
-            processStartInfo.ArgumentList.Add(ndaluPath);
+            processStartInfo.ArgumentList.Add(agentPath);
             process = new System.Diagnostics.Process
             {
                 StartInfo = processStartInfo

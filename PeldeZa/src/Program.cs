@@ -39,7 +39,7 @@ namespace PeldeZa
         public static bool IsStandalone = false;
 
 
-        public static List<int> ingnoreChannels = new List<int> {
+        public static List<int> ignoreChannels = new List<int> {
             7
         };
 
@@ -85,36 +85,36 @@ namespace PeldeZa
             {
                 tenantId = hubParam.tenantId;
             }
-            var dataNgdalu = gConf.DaftarChannel.FirstOrDefault(ch => ch.tenantId == tenantId);
-            if (dataNgdalu == null)
+            var tenantChannel = gConf.DaftarChannel.FirstOrDefault(ch => ch.tenantId == tenantId);
+            if (tenantChannel == null)
             {
                 if (isChatManager)
                 {
-                    dataNgdalu = new Channel(channelM);
-                    InitAllAgent(dataNgdalu, AgentType.AGENT);
+                    tenantChannel = new Channel(channelM);
+                    InitAllAgent(tenantChannel, AgentType.AGENT);
                 }
                 else
                 {
-                    dataNgdalu = new Channel
+                    tenantChannel = new Channel
                     {
                         tenantId = tenantId,
                         DaftarEmail = new List<Account>()
                     };
                     Log.Logger.Information($"Add New channel tenantId {tenantId}");
-                    dataNgdalu.DaftarEmail.Add(new Account
+                    tenantChannel.DaftarEmail.Add(new Account
                     {
-                        tenantId = dataNgdalu.tenantId
+                        tenantId = tenantChannel.tenantId
                     });
-                    gConf.DaftarChannel.Add(dataNgdalu);
+                    gConf.DaftarChannel.Add(tenantChannel);
                 }
             }
             else if (isChatManager)
             {
-                InitAllAgent(dataNgdalu, AgentType.AGENT);
+                InitAllAgent(tenantChannel, AgentType.AGENT);
             }
             if (isChatManager == false)
             {
-                SocketServerSend(ObsalinHub.cmd, hubParam.data);
+                SocketServerSend(ObsalinHub.Agents, hubParam.data);
                 return;
             }
             var chatSession = channelM.requestType == 1 ? channelM.Connection?.connectionId : channelM.responsePublic;
@@ -122,19 +122,19 @@ namespace PeldeZa
             if (msg.Text.Contains("RECEIVE_CHAT"))
             {
 
-                var ReceiveChat = msg.Text.ConvertToM<HubChatModel.ReceiveChat>();
-                var chat = ReceiveChat.data.channel;
+                var receiveChat = msg.Text.ConvertToM<HubChatModel.ReceiveChat>();
+                var chat = receiveChat.data.channel;
                 if (chat.sender != null)
                 {
-                    if (dataNgdalu.DaftarEmail.Count == 0)
-                        dataNgdalu.DaftarEmail.Add(new Account
+                    if (tenantChannel.DaftarEmail.Count == 0)
+                        tenantChannel.DaftarEmail.Add(new Account
                         {
-                            tenantId = dataNgdalu.tenantId
+                            tenantId = tenantChannel.tenantId
                         });
-                    var akun = dataNgdalu.DaftarEmail.First();
+                    var akun = tenantChannel.DaftarEmail.First();
 
                     akun.IsBusy = true;
-                    akun.tenantId = ReceiveChat.tenantId;
+                    akun.tenantId = receiveChat.tenantId;
                     akun.agentId = hubParam.agentId;
                     akun.adminId = hubParam.adminId;
                     akun.requestType = channelM.requestType;
@@ -143,13 +143,13 @@ namespace PeldeZa
                     akun.uniqueKey = hubParam.uniqueKey;
                     chat.requestType = akun.requestType;
                     akun.untilDatetime = DateTime.Now.AddMinutes(10);
-                    hubParam.data = ReceiveChat.data.convertToJson();
+                    hubParam.data = receiveChat.data.convertToJson();
                     await RunAgent(chatSession);
-                    dataNgdalu.IsActive = true;
+                    tenantChannel.IsActive = true;
                 }
                 else
                 {
-                    await dataNgdalu.DaftarEmail.ForEachAsync(async akun =>
+                    await tenantChannel.DaftarEmail.ForEachAsync(async akun =>
                     {
                         akun.IsBusy = false;
                         akun.BalasanKe = 0;
@@ -166,7 +166,7 @@ namespace PeldeZa
                         akun.NaiveBayesThreshold = 0;
                         akun.workerTask = null;
                         akun.uniqueKey = null;
-                        dataNgdalu.IsActive = false;
+                        tenantChannel.IsActive = false;
                         akun.requestType = 0;
                         akun.webSession = null;
                         akun.UniqueString = null;
@@ -176,17 +176,17 @@ namespace PeldeZa
             }
             else if (msg.Text.Contains("BROADCAST_CHAT"))
             {
-                var ReceiveChat = msg.Text.ConvertToM<HubChatModel.Broadcast>();
-                var chat = ReceiveChat.channel;
-                if (dataNgdalu.DaftarEmail.Count == 0)
-                    dataNgdalu.DaftarEmail.Add(new Account
+                var broadcast = msg.Text.ConvertToM<HubChatModel.Broadcast>();
+                var chat = broadcast.channel;
+                if (tenantChannel.DaftarEmail.Count == 0)
+                    tenantChannel.DaftarEmail.Add(new Account
                     {
-                        tenantId = dataNgdalu.tenantId
+                        tenantId = tenantChannel.tenantId
                     });
-                var akun = dataNgdalu.DaftarEmail.First();
+                var akun = tenantChannel.DaftarEmail.First();
 
                 akun.IsBusy = true;
-                akun.tenantId = ReceiveChat.channel.tenantId;
+                akun.tenantId = broadcast.channel.tenantId;
                 akun.agentId = hubParam.agentId;
                 akun.adminId = hubParam.adminId;
                 akun.requestType = channelM.requestType;
@@ -196,7 +196,7 @@ namespace PeldeZa
 
                 chat.requestType = akun.requestType;
                 akun.untilDatetime = DateTime.Now.AddMinutes(10);
-                hubParam.data = ReceiveChat.convertToJson();
+                hubParam.data = broadcast.convertToJson();
                 ChannelM createChannel = null;
                 var nextStagingInstance = channelM.nextStaging.ToList();
                 var nextStaging = nextStagingInstance.FirstOrDefault();
@@ -223,14 +223,14 @@ namespace PeldeZa
                     var jawaban = channelM.KirimPesanMenu(nextStaging);
                     createChannel.Chats.Add(await jawaban.GetChat(nextStaging, akun.uniqueKey));
                     var outgoingStaging = createChannel.CreateOutgoingChat(Channel.Chat.eStatus.OutgoingStaging, staging.id);
-                    dataNgdalu.DaftarChannel.Add(createChannel);
+                    tenantChannel.DaftarChannel.Add(createChannel);
                 });
                 if (createChannel != null)
-                    await createChannel.Broadcast(ReceiveChat.message);
-                dataNgdalu.IsActive = true;
+                    await createChannel.Broadcast(broadcast.message);
+                tenantChannel.IsActive = true;
             }
 
-            if (msg.Text.Contains(ObsalinHub.cmd9) || msg.Text.Contains(ObsalinHub.cmd10))
+            if (msg.Text.Contains(ObsalinHub.AgentsOnline) || msg.Text.Contains(ObsalinHub.AgentsOffline))
             {
                 dynamic payload = JObject.Parse(
                 hubParam.data
@@ -240,7 +240,7 @@ namespace PeldeZa
                 var agent = agents.FirstOrDefault();
                 gConf.updateData(agent);
             }
-            await dataNgdalu.DaftarEmail.ForEachAsync(async akun =>
+            await tenantChannel.DaftarEmail.ForEachAsync(async akun =>
                 akun.OnMessage(msg.Text));
         }
 
@@ -252,7 +252,7 @@ namespace PeldeZa
                     "cmd",cmd
                 },
                 {
-                    "data", cmd == ObsalinHub.cmd6
+                    "data", cmd == ObsalinHub.SendMessage
                     ? data : data.convertToJson()
                 }
             };
@@ -267,7 +267,7 @@ namespace PeldeZa
             {
                 WebsocketChatManager.MessageChatManager hubParam = data.ConvertToM<MessageChatManager>();
 
-                if (hubParam.cmd.Contains(ObsalinHub.cmd) && hubParam.cmd != ObsalinHub.cmd8)
+                if (hubParam.cmd.Contains(ObsalinHub.Agents) && hubParam.cmd != ObsalinHub.AgentsChannel)
                 {
                     dynamic payload = JObject.Parse(
     hubParam.data
@@ -277,7 +277,7 @@ namespace PeldeZa
                     var agent = agents.FirstOrDefault();
                     gConf.updateData(agent);
                 }
-                else if (gConf.channelM != null && hubParam.cmd == ObsalinHub.cmd8)
+                else if (gConf.channelM != null && hubParam.cmd == ObsalinHub.AgentsChannel)
                 {
                     dynamic payload = JObject.Parse(
     hubParam.data
@@ -512,8 +512,8 @@ namespace PeldeZa
                     ObsalinAutoUpdate?.Stop();
                     ObsalinNdalu?.Dispose();
 
-                    var pathNbbvM = gConf.PathRoot;
-                    var pathStartup = Path.Combine(pathNbbvM, "startup2.bat");
+                    var pathRoot = gConf.PathRoot;
+                    var pathStartup = Path.Combine(pathRoot, "startup2.bat");
                     installScript.CreateFile(pathStartup);
                     pathStartup.ExecuteFile();
 
@@ -540,7 +540,7 @@ namespace PeldeZa
         #endregion
 
 
-        #region Run Ndalu
+        #region Run Agent
         public static async Task RunAgent(string chatSession)
         {
             var newAkun = await gConf.DaftarEmail.FirstOrDefault(da => da.webSession == chatSession)
@@ -684,11 +684,11 @@ namespace PeldeZa
             var channel = gConf.DaftarChannel.FirstOrDefault(ch => ch.tenantId == account.tenantId);
             if (channel == null)
             {
-                var dataNgdalu = new Channel();
-                dataNgdalu.tenantId = account.tenantId;
-                Log.Logger.Information($"Add New channel tenantId {dataNgdalu.tenantId}");
-                gConf.DaftarChannel.Add(dataNgdalu);
-                channel = dataNgdalu;
+                var newChannel = new Channel();
+                newChannel.tenantId = account.tenantId;
+                Log.Logger.Information($"Add New channel tenantId {newChannel.tenantId}");
+                gConf.DaftarChannel.Add(newChannel);
+                channel = newChannel;
             }
             return channel;
         }
