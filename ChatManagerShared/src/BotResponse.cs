@@ -112,9 +112,6 @@ namespace ChatManagerShared
                 // a carousel type attached to a half-filled list. The new list from step 1 is
                 // still kept, though.
                 this.type = "carousel"; //Update to carousel after population of containing objects
-
-                step = 7;
-                this.carousels = this.carousels;
             }
             catch (Exception ex)
             {
@@ -152,9 +149,6 @@ namespace ChatManagerShared
                 this.type = "custom";
                 this.module = "channel-web";
                 this.component = "QuickReplies";
-
-                this.quick_replies = this.quick_replies;
-                this.wrapped = this.wrapped;
             }
             catch (Exception ex)
             {
@@ -203,9 +197,6 @@ namespace ChatManagerShared
                 step = 6;
                 this.type = "dropdown";
                 this.text = message;
-
-                step = 7;
-                this.dropdowns = this.dropdowns;
             }
             catch (Exception ex)
             {
@@ -268,9 +259,6 @@ namespace ChatManagerShared
                 step = 6;
                 this.type = "single-choice";
                 this.text = text;
-
-                step = 7;
-                this.singleChoices = this.singleChoices;
             }
             catch (Exception ex)
             {

@@ -118,7 +118,6 @@ namespace PeldeZa
                 return;
             }
             var chatSession = channelM.requestType == 1 ? channelM.Connection?.connectionId : channelM.responsePublic;
-            ;
             if (msg.Text.Contains("RECEIVE_CHAT"))
             {
 
@@ -165,7 +164,6 @@ namespace PeldeZa
                         akun.uniqueKey = null;
                         akun.NaiveBayesThreshold = 0;
                         akun.workerTask = null;
-                        akun.uniqueKey = null;
                         tenantChannel.IsActive = false;
                         akun.requestType = 0;
                         akun.webSession = null;
@@ -222,7 +220,7 @@ namespace PeldeZa
                     channelM.Initiative = createChannel;
                     var jawaban = channelM.KirimPesanMenu(nextStaging);
                     createChannel.Chats.Add(await jawaban.GetChat(nextStaging, akun.uniqueKey));
-                    var outgoingStaging = createChannel.CreateOutgoingChat(Channel.Chat.eStatus.OutgoingStaging, staging.id);
+                    createChannel.CreateOutgoingChat(Channel.Chat.eStatus.OutgoingStaging, staging.id);
                     tenantChannel.DaftarChannel.Add(createChannel);
                 });
                 if (createChannel != null)
